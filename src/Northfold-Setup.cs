@@ -23,7 +23,7 @@ namespace Northfold {
     /// Lowercase hex, the same format Hash returns, so the two compare as plain strings. Install
     /// checks the embedded page against it, and Ready checks the installed page.
     /// </summary>
-    public const string AppDigest = "a5a5a5715c0c067f750bbcf4cbd2047cf66052b9845c2ebc68890ec4463b1340";
+    public const string AppDigest = "8489d7b60dcdb0bf9ae72377e8e9c8241c12267c4cd3c564850cc90f67585850";
     /// <summary>
     /// Written as the marker's first line. Installed also accepts the older identity lines listed
     /// there, so an earlier install is still recognised for repair and removal.
