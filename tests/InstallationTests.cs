@@ -1,8 +1,5 @@
 using System;
 using System.IO;
-using System.Linq;
-using System.Threading;
-using System.Windows.Forms;
 using Xunit;
 
 namespace Northfold.Tests {
