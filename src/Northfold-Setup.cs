@@ -269,7 +269,8 @@ namespace Northfold {
       Controls.AddRange(new Control[] { logo, title, byMaker, body, location, folder, browse, menu, desktop, cancel, action, launch });
       // Refresh runs before the handlers are attached and switches the dialog to its repair layout
       // when an existing install is found.
-      Refresh(); browse.Click += Browse; cancel.Click += delegate { Close(); }; action.Click += Run; launch.Click += Open;
+      // In the repair layout the cancel button reads Remove and removes the install.
+      Refresh(); browse.Click += Browse; cancel.Click += delegate { if (cancel.Text == "Remove") Remove(); else Close(); }; action.Click += Run; launch.Click += Open;
     }
     /// <summary>
     /// Loads the 256×256 entry from the embedded icon and scales it down with antialiasing. The
@@ -298,15 +299,16 @@ namespace Northfold {
     void Browse(object sender, EventArgs e) {
       // Appends the fixed folder name to the selected folder because the Installation constructor
       // requires it as the last segment.
-      using (var dialog = new FolderBrowserDialog()) { dialog.Description = "Select where Northfold should be installed."; if (dialog.ShowDialog(this) == DialogResult.OK) { folder.Text = Path.Combine(dialog.SelectedPath, "Northfold"); Refresh(); } }
+      using (var dialog = new FolderBrowserDialog()) { dialog.Description = "Select where Northfold should be installed."; if (dialog.ShowDialog(this) == DialogResult.OK) { folder.Text = Path.Combine(dialog.SelectedPath, "Northfold");
+        try { Refresh(); } catch (Exception ex) { MessageBox.Show(this, ex.Message, Text, MessageBoxButtons.OK, MessageBoxIcon.Warning); } } }
     }
     void Run(object sender, EventArgs e) {
       try { Cursor = Cursors.WaitCursor; var info = Installation.ForUser(folder.Text);
         // Repair keeps the user's current shortcut setup by passing true only for links that exist
         // and point to App.
         if (info.Installed && info.Ready) {
-          if (MessageBox.Show(this, "Repair Northfold in its installed location?", Text, MessageBoxButtons.OKCancel, MessageBoxIcon.Information) == DialogResult.OK)
-            info.Install(info.HasLink(info.MenuLink), info.HasLink(info.DesktopLink));
+          if (MessageBox.Show(this, "Repair Northfold in its installed location?", Text, MessageBoxButtons.OKCancel, MessageBoxIcon.Information) != DialogResult.OK) return;
+          info.Install(info.HasLink(info.MenuLink), info.HasLink(info.DesktopLink));
         } else info.Install(menu.Checked, desktop.Checked);
         // After success the cancel button becomes Close, and Refresh shows the installed layout.
         launch.Visible = true; cancel.Text = "Close"; cancel.Location = new Point(420, 336); cancel.Size = new Size(102, 32); Refresh();
@@ -314,6 +316,12 @@ namespace Northfold {
       } catch (IOException ex) { MessageBox.Show(this, ex.Message, Text, MessageBoxButtons.OK, MessageBoxIcon.Warning); }
       catch (Exception ex) { MessageBox.Show(this, "Northfold could not finish Setup. No unrelated files were changed." + Environment.NewLine + ex.Message, Text, MessageBoxButtons.OK, MessageBoxIcon.Error); }
       finally { Cursor = Cursors.Default; }
+    }
+    void Remove() {
+      // Escape also clicks this button, so No is the default answer.
+      if (MessageBox.Show(this, "Remove Northfold and its shortcuts? Browser data stays in your profile.", Text, MessageBoxButtons.YesNo, MessageBoxIcon.Question, MessageBoxDefaultButton.Button2) != DialogResult.Yes) return;
+      try { Installation.ForUser(folder.Text).Remove(); Refresh(); MessageBox.Show(this, "Northfold was removed. Your browser data is unchanged.", Text, MessageBoxButtons.OK, MessageBoxIcon.Information); }
+      catch (Exception ex) { MessageBox.Show(this, ex.Message, Text, MessageBoxButtons.OK, MessageBoxIcon.Warning); }
     }
     void Open(object sender, EventArgs e) {
       // Launch checks Ready first. The dialog closes only when the app opened.

@@ -101,8 +101,8 @@ namespace Northfold
 				}
 				feedback.ForeColor=faint;
 				feedback.Text=installed?"Keep this setup file for repairs and removal. Close Northfold before making changes.":"Check the publisher in Windows before installing. Keep this setup file for repairs and removal.";
-				// Re-enables Install in case an earlier failed refresh disabled it.
-				install.Enabled=true;
+				// Re-enables Install and Remove in case an earlier failed refresh disabled them.
+				install.Enabled=remove.Enabled=true;
 			}catch(Exception ex){
 				// The buttons stay disabled until a later refresh succeeds, for example after
 				// choosing another folder in Browse.

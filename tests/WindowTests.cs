@@ -58,6 +58,22 @@ namespace Northfold.Tests {
       } finally { Environment.SetEnvironmentVariable("XDG_CONFIG_HOME", null); }
     }
 
+    // In the older Setup dialog the cancel button reads Remove on an existing install; each message
+    // box it shows is answered Yes or OK.
+    [Fact]
+    public void OlderDialogRemovesAfterAYes() {
+      new Installation(Installation.DefaultPath, "", "").Install(false, false);
+      OnSta(() => {
+        var window = (Form)Activator.CreateInstance(typeof(SetupWindow).Assembly.GetType("Northfold.Setup")); window.Show();
+        EventHandler answer = (sender, e) => { foreach (var box in Application.OpenForms.Cast<Form>().Where(f => f != window).ToArray())
+          box.BeginInvoke((Action)(() => box.Controls.OfType<Button>().First(b => b.Text == "Yes" || b.Text == "OK").PerformClick())); };
+        Application.Idle += answer;
+        try { window.Controls.OfType<Button>().Single(b => b.Text == "Remove").PerformClick(); } finally { Application.Idle -= answer; }
+        Assert.False(Directory.Exists(Installation.DefaultPath));
+        window.Close();
+      });
+    }
+
     [Fact]
     public void CloseClosesTheWindow() {
       OnSta(() => {
