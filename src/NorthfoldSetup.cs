@@ -51,11 +51,11 @@ namespace Northfold
 		/// Adds a flat button; primary buttons use the accent colour.
 		/// </summary>
 		Button ActionButton(string value, int x, int y, int w, EventHandler action, bool primary=false){
-			var h=new Button{Text=value,Left=x,Top=y,Width=w,Height=39,FlatStyle=FlatStyle.Flat,BackColor=primary?lilac:surface,ForeColor=primary?bg:ink,Cursor=Cursors.Hand,UseVisualStyleBackColor=false};
-			h.FlatAppearance.BorderSize=0;
-			h.Click+=action;
-			Controls.Add(h);
-			return h;
+			var button=new Button{Text=value,Left=x,Top=y,Width=w,Height=39,FlatStyle=FlatStyle.Flat,BackColor=primary?lilac:surface,ForeColor=primary?bg:ink,Cursor=Cursors.Hand,UseVisualStyleBackColor=false};
+			button.FlatAppearance.BorderSize=0;
+			button.Click+=action;
+			Controls.Add(button);
+			return button;
 		}
 
 		/// <summary>
