@@ -122,7 +122,7 @@ namespace Northfold
 			Font = new Font("Segoe UI", 10F);
 			BackColor=bg;ForeColor=ink;ClientSize=new Size(600,474);FormBorderStyle=FormBorderStyle.FixedDialog;MaximizeBox=false;Icon=Icon.ExtractAssociatedIcon(Application.ExecutablePath);StartPosition=FormStartPosition.CenterScreen;
 			Controls.Add(new PictureBox{Left=30,Top=23,Width=32,Height=32,Image=Icon.ToBitmap(),SizeMode=PictureBoxSizeMode.Zoom});
-			Copy("NORTHFOLD",70,28,192,26,11,mint,true);Copy("FenneTor     /     2.1.1",368,28,201,24,10,faint).TextAlign=ContentAlignment.TopRight;
+			Copy("NORTHFOLD",70,28,192,26,11,mint,true);Copy("FenneTor     /     "+Installation.Version,368,28,201,24,10,faint).TextAlign=ContentAlignment.TopRight;
 			title=Copy("",28,76,548,47,22,ink,true);desc=Copy("",31,129,526,57,11,faint);
 			Copy("Installation folder",31,188,392,25,10,ink,true);
 			// The folder is read-only, so the Browse handler is the only way to change it.
