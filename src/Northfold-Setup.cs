@@ -124,8 +124,7 @@ namespace Northfold {
     public bool HasLink(string path) {
       if (path == null || !File.Exists(path)) return false;
       CheckItem(path);
-      var shellType = Type.GetTypeFromProgID("WScript.Shell", true);
-      dynamic shell = Activator.CreateInstance(shellType), shortcut = null;
+      dynamic shell = Activator.CreateInstance(Type.GetTypeFromProgID("WScript.Shell", true)), shortcut = null;
       try { shortcut = shell.CreateShortcut(path);
         return string.Equals((string)shortcut.TargetPath, App, StringComparison.OrdinalIgnoreCase) &&
           (string)shortcut.Description == ShortcutDescription && string.IsNullOrEmpty((string)shortcut.Arguments);
@@ -146,8 +145,7 @@ namespace Northfold {
       // The shortcut is saved under a unique temp name in the same folder and then moved into
       // place, so a half-written file never takes the final name.
       string temp = Path.Combine(Path.GetDirectoryName(path), "Northfold-" + Guid.NewGuid().ToString("N") + ".lnk");
-      var shellType = Type.GetTypeFromProgID("WScript.Shell", true);
-      dynamic shell = Activator.CreateInstance(shellType), shortcut = null;
+      dynamic shell = Activator.CreateInstance(Type.GetTypeFromProgID("WScript.Shell", true)), shortcut = null;
       try { shortcut = shell.CreateShortcut(temp); shortcut.TargetPath = App; shortcut.WorkingDirectory = Location;
         shortcut.IconLocation = IconFile + ",0"; shortcut.Description = ShortcutDescription; shortcut.Save();
   } finally {
@@ -237,8 +235,7 @@ namespace Northfold {
       if (!Ready) throw new IOException("Run Repair to restore the app before opening it.");
       // UseShellExecute hands the .html file to its registered handler, normally the default
       // browser.
-      var psi = new ProcessStartInfo(App) { UseShellExecute = true, WorkingDirectory = Location };
-      Process.Start(psi);
+      Process.Start(new ProcessStartInfo(App) { UseShellExecute = true, WorkingDirectory = Location });
     }
   }
 
