@@ -148,7 +148,7 @@ namespace Northfold {
       dynamic shell = Activator.CreateInstance(Type.GetTypeFromProgID("WScript.Shell", true)), shortcut = null;
       try { shortcut = shell.CreateShortcut(temp); shortcut.TargetPath = App; shortcut.WorkingDirectory = Location;
         shortcut.IconLocation = IconFile + ",0"; shortcut.Description = ShortcutDescription; shortcut.Save();
-  } finally {
+      } finally {
         if (shortcut != null) System.Runtime.InteropServices.Marshal.FinalReleaseComObject(shortcut);
         System.Runtime.InteropServices.Marshal.FinalReleaseComObject(shell);
       }
